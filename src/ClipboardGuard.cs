@@ -90,8 +90,7 @@ public sealed class ClipboardGuard : NativeWindow, IDisposable
     public void Start()
     {
         // The handle must exist before registering, since the listener is tied to it.
-        var cp = new CreateParams { Parent = (IntPtr)HWND_MESSAGE };
-        CreateHandle(cp);
+        CreateHandle(new CreateParams { Parent = (IntPtr)HWND_MESSAGE });
         AddClipboardFormatListener(Handle);
     }
 

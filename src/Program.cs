@@ -13,7 +13,6 @@ static class Program
     {
         ApplicationConfiguration.Initialize();
 
-        var form = new MainForm();
-        Application.Run(form);
+        Application.Run(new MainForm());
     }
 }
