@@ -223,7 +223,7 @@ public sealed class ClipboardGuard : NativeWindow, IDisposable
             family = "data-financial-theft",
             severity = "critical",
             confidence = 0.85,
-            name = $"clipboard cryptocurrency-address hijack (clipper)",
+            name = "clipboard cryptocurrency-address hijack (clipper)",
             evidence = "clipboard",
             whyDangerous =
                 $"A copied {coin.ToUpperInvariant()} address was replaced in the clipboard within {SwapWindowMs} ms: " +

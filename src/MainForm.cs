@@ -153,7 +153,7 @@ public sealed class MainForm : Form
         {
             // Puts the browser control back before retrying, because InitWebAsync assumes _web is
             // in place.
-            try { Controls.Remove(_fallback!); _fallback = null; Controls.Add(_web); } catch { }
+            try { Controls.Remove(_fallback); _fallback = null; Controls.Add(_web); } catch { }
             await InitWebAsync();
         };
         Controls.Add(_fallback);
